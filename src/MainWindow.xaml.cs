@@ -129,7 +129,7 @@ namespace exo2csv
             // 情報を保存
             LastExoFilePath = filePath;
             buttonSaveToFile.IsEnabled = true;
-            buttonCoypToClipboard.IsEnabled = true;
+            buttonCopyToClipboard.IsEnabled = true;
 
             // Warns only when time display was wanted but could not be produced.
             if (false == checkBoxStartAsFrame.IsChecked && !hasFrameRate)
@@ -474,7 +474,7 @@ namespace exo2csv
             }
         }
 
-        private void buttonCoypToClipboard_Click(object sender, RoutedEventArgs e)
+        private void buttonCopyToClipboard_Click(object sender, RoutedEventArgs e)
         {
             Clipboard.SetText(GenerateCsv());
 
