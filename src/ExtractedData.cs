@@ -1,5 +1,3 @@
-using System;
-
 namespace exo2csv
 {
     /// <summary>
@@ -11,9 +9,5 @@ namespace exo2csv
         public string Start { get; set; }
         public int Layer { get; set; }
         public string String { get; set; }
-
-        public ExtractedData()
-        {
-        }
     }
 }
