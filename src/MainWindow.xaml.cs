@@ -308,13 +308,13 @@ namespace exo2csv
                                     }
 
                                     // 末尾の改行コードだけ除去
-                                    var tmp = @"\r\n";
+                                    var returnCode = @"\r\n";
                                     // Only the one trailing joiner added by the loop is removed;
                                     // an entry whose every line was excluded ends up as an empty
                                     // string.
-                                    if (extractedData.String.EndsWith(tmp))
+                                    if (extractedData.String.EndsWith(returnCode))
                                     {
-                                        extractedData.String = extractedData.String.Remove(extractedData.String.Length - tmp.Length, tmp.Length);
+                                        extractedData.String = extractedData.String.Remove(extractedData.String.Length - returnCode.Length, returnCode.Length);
                                     }
 
                                     // 実際の改行に変換
@@ -507,10 +507,10 @@ namespace exo2csv
                 {
                     // Each text is quoted with inner quotes doubled, so commas and newlines stay
                     // in one field; Start and Layer are written unquoted.
-                    var str2 = item.String.Replace("\"", "\"\""); // CSV形式上のエスケープ処理
-                    str2 = "\"" + str2 + "\""; // CSV形式上のエスケープ処理
+                    var textField = item.String.Replace("\"", "\"\""); // CSV形式上のエスケープ処理
+                    textField = "\"" + textField + "\""; // CSV形式上のエスケープ処理
 
-                    sw.WriteLine("{0},{1},{2}", item.Start, item.Layer, str2);
+                    sw.WriteLine("{0},{1},{2}", item.Start, item.Layer, textField);
                 }
             }
 
